@@ -513,7 +513,7 @@ namespace MaplePlugin.Functions
         /// <summary>
         /// Has no numeric form; the result is left unchanged.
         /// </summary>
-        public bool NumericEvaluation(Term value, Numeric.TNumber[] args, ref Numeric.TNumber result)
+        public bool NumericEvaluation(Term value, SMath.Math.Numeric.TNumber[] args, ref SMath.Math.Numeric.TNumber result)
         {
             return true;
         }
