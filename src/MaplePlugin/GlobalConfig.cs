@@ -32,9 +32,10 @@ namespace MaplePlugin
     public static class GlobalConfig
     {
         /// <summary>
-        /// The folder that holds the plug-in's assembly.
+        /// The folder that holds the plug-in's assembly where it was installed, even when the host
+        /// runs a shadow copy of it.
         /// </summary>
-        internal static readonly string PluginDir = Path.GetDirectoryName(typeof(GlobalConfig).Assembly.Location);
+        internal static readonly string PluginDir = Path.GetDirectoryName(new System.Uri(typeof(GlobalConfig).Assembly.CodeBase).LocalPath);
 
         public static Settings Settings = Load(Path.Combine(PluginDir, "settings.xml"));
 
