@@ -55,6 +55,7 @@ namespace Tests
         public void MapleFunctionErrors()
         {
             Assert.StartsWith("\"Error, (in limit)", Evaluate("maple(limit(1/x))").ToString());
+            Assert.StartsWith("\"on line 2, syntax error", Evaluate("maple(\"sin(x\")").ToString());
 
             Entry result = null;
             Assert.False(_plugin.ExpressionEvaluation(new Entry("maple(x,y)"), _store, ref result));
