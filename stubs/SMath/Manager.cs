@@ -111,10 +111,11 @@ namespace SMath.Manager
 
             int precedence = Precedence(this);
             if (ArgsCount == 1) return Text + Bracket(Items[0], 4);
-            // The right operand of "-", "/" and the left one of "^" need brackets at equal precedence.
+            // "^" groups to the right, the others to the left: the other side is bracketed at
+            // equal precedence.
             bool rightAssociative = Text == "^";
             string left = Bracket(Items[0], rightAssociative ? precedence + 1 : precedence);
-            string right = Bracket(Items[1], rightAssociative || Text == "-" || Text == "/" ? precedence : precedence + 1);
+            string right = Bracket(Items[1], rightAssociative ? precedence : precedence + 1);
             if (Items[1].Type == TermType.Operator && Items[1].ArgsCount == 1 && !right.StartsWith("(")) right = "(" + right + ")";
             return left + Text + right;
         }
