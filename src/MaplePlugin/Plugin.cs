@@ -95,20 +95,20 @@ namespace MaplePlugin
 
         #region evaluation
 
-        IFunction Find(Term term)
+        IFunction Find(string text, int argsCount)
         {
-            return _functions.FirstOrDefault(f => f.Info.Text == term.Text && f.Info.ArgsCount == term.ArgsCount);
+            return _functions.FirstOrDefault(f => f.Info.Text == text && f.Info.ArgsCount == argsCount);
         }
 
         public bool ExpressionEvaluation(Entry value, Store context, ref Entry result)
         {
-            var function = Find(new Term(value.Text, value.Type, value.ArgsCount));
+            var function = Find(value.Text, value.ArgsCount);
             return function != null && function.TryEvaluateExpression(value, context, ref result);
         }
 
         public bool NumericEvaluation(Term value, TNumber[] args, ref TNumber result)
         {
-            var function = Find(value);
+            var function = Find(value.Text, value.ArgsCount);
             return function != null && function.NumericEvaluation(value, args, ref result);
         }
 
