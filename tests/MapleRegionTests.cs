@@ -84,17 +84,32 @@ namespace Tests
         public void EvaluationErrors()
         {
             Assert.Equal("x^2+2*x+1", Evaluate("ans := expand((x+1)^2)`::undefined`;"));
-            Assert.StartsWith("\"Error, ", Evaluate("ans := limit(1/x);"));
+            var error = Evaluate("ans := limit(1/x);");
+            Assert.StartsWith("\"Error, ", error);
 
             var path = GlobalConfig.Settings.MaplePath;
             GlobalConfig.Settings.MaplePath = "missing/maple";
             try
             {
                 Assert.StartsWith("\"File not found: ", Evaluate("ans := 1;"));
+
+                // An interpreter that ends before writing gives no earlier evaluation's answer.
+                GlobalConfig.Settings.MaplePath = "/bin/false";
+                var store = new Store(new SessionProfile());
+                _region.OnEvaluation(store);
+                Assert.NotEqual(error, Computation.Preprocessing(new Entry("ans"), store).ToString());
+
+                // In debug mode both outputs are read, and Maple prints each `;` statement's value.
+                GlobalConfig.Settings.MaplePath = path;
+                GlobalConfig.Settings.Debug = true;
+                var run = Task.Run(() => Evaluate("p := expand((x+1)^1000); ans := 1;"));
+                Assert.True(run.Wait(60000), "the interpreter ends");
+                Assert.Equal("1", run.Result);
             }
             finally
             {
                 GlobalConfig.Settings.MaplePath = path;
+                GlobalConfig.Settings.Debug = false;
             }
         }
 

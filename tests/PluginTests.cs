@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using MaplePlugin;
 using SMath.Manager;
@@ -67,10 +68,22 @@ namespace Tests
             {
                 Assert.Throws<FileNotFoundException>(() => Evaluate("maple(x)"));
                 Assert.Equal(mapleDir, Directory.GetCurrentDirectory());
+
+                // An interpreter that ends before writing gives no earlier call's answer.
+                GlobalConfig.Settings.MaplePath = "/bin/false";
+                Assert.Throws<FileNotFoundException>(() => Evaluate("maple(x)"));
+
+                // In debug mode both outputs are read, and Maple prints a long answer to one.
+                GlobalConfig.Settings.MaplePath = path;
+                GlobalConfig.Settings.Debug = true;
+                var run = Task.Run(() => Evaluate("maple(expand((x+1)^1000))"));
+                Assert.True(run.Wait(60000), "the interpreter ends");
+                Assert.Contains("+1000*x+1", run.Result.ToString());
             }
             finally
             {
                 GlobalConfig.Settings.MaplePath = path;
+                GlobalConfig.Settings.Debug = false;
             }
         }
     }

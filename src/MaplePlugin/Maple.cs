@@ -315,7 +315,7 @@ namespace MaplePlugin
 			ProcessStartInfo psi = new ProcessStartInfo
             {
 	            FileName = Plugin.IsRunningOnMono ? appPath : "\"" + appPath + "\"",
-	            Arguments = inFile,
+	            Arguments = "\"" + inFile + "\"",
 	            WorkingDirectory = Plugin.MapleDir,				
 	            EnvironmentVariables = { { "MAPLE_LICENSE_ROOT", ".." } },					
 	            UseShellExecute = false,
@@ -331,10 +331,11 @@ namespace MaplePlugin
 			{			
 				if (GlobalConfig.Settings.Debug)
 				{
-					// Stderr is read to the end before stdout. If the process fills the stdout
-					// pipe first, both sides can wait on each other.
-					string error = proc.StandardError.ReadToEnd();
+					// Stderr is read on another thread while stdout is read here, so neither
+					// pipe can fill up and leave both sides waiting on each other.
+					var errorRead = proc.StandardError.ReadToEndAsync();
 		            string input = proc.StandardOutput.ReadToEnd();
+					string error = errorRead.Result;
 
 		            if (error.Length > 0)
 		            {
@@ -944,6 +945,9 @@ namespace MaplePlugin
 					Directory.CreateDirectory(Plugin.TempDir);
 				}
 
+				// The previous evaluation's answer goes, so a run that writes none is not read as this one's.
+				File.Delete(outFile);
+
 				// Original (mw) script
 				string script = ParseScript(_textBox.Text, store);
 
@@ -962,8 +966,9 @@ namespace MaplePlugin
 			}
 			catch (Exception ex)
 			{
-                // Errors are logged only, so ans keeps whatever value it had before.
+                // Errors are logged and given as ans, so no earlier value stands for this result.
                 Plugin.LogError("[Maple] " + ex.Message + " ");
+                store.AddDefinition("ans", new Entry("\"" + ex.Message.Replace("\"", "'") + "\""));
 			}
 
 			Directory.SetCurrentDirectory(currentDir);
@@ -994,7 +999,7 @@ namespace MaplePlugin
 		
 			RectangleF rc = new RectangleF(0, 0, e.ClipRectangle.Width, e.ClipRectangle.Height);
 				
-			g.Clip = new Region(rc);
+			using (Region clip = new Region(rc)) { g.Clip = clip; }
 										
 			try
 			{
@@ -1012,6 +1017,7 @@ namespace MaplePlugin
 
 			g.Restore(gs);
 			g.Clip = oldClip;			
+			oldClip.Dispose();
 
 			g.SmoothingMode = prevSmoothingMode;
 		}

@@ -279,7 +279,7 @@ namespace MaplePlugin.Functions
             {
                 FileName = Plugin.IsRunningOnMono ? appPath : "\"" + appPath + "\"",
 
-                Arguments = fileName,
+                Arguments = "\"" + fileName + "\"",
 
                 WorkingDirectory = Plugin.MapleDir,
 
@@ -301,10 +301,11 @@ namespace MaplePlugin.Functions
             {
                 if(GlobalConfig.Settings.Debug)
                 {
-                    // Stderr is read fully before stdout, so a process that fills the stdout
-                    // buffer first can stall until it exits.
-                    string errors = proc.StandardError.ReadToEnd();
+                    // Stderr is read on another thread while stdout is read here, so neither
+                    // buffer can fill up and stall the process.
+                    var errorsRead = proc.StandardError.ReadToEndAsync();
                     string output = proc.StandardOutput.ReadToEnd();
+                    string errors = errorsRead.Result;
                     if (errors.Length > 0) Plugin.LogError(errors);
                     Plugin.LogInfo("[<-] " + Environment.NewLine + output);
                 }
@@ -491,6 +492,8 @@ namespace MaplePlugin.Functions
             try
             {
                 if (!System.IO.Directory.Exists(Plugin.TempDir)) { System.IO.Directory.CreateDirectory(Plugin.TempDir); }
+                // The previous call's answer goes, so a run that writes none is not read as this one's.
+                System.IO.File.Delete(outFileName);
 
                 CreateTask(value.Items[0], context, inFileName, outFileName);
                 ExecuteTask(appPath, inFileName);
