@@ -534,18 +534,18 @@ namespace MaplePlugin
 			float width = rect.Width - 1, height = rect.Height - 1;
 			Size size = new Size(HOLDER_SIZE, HOLDER_SIZE);
 			
-			float l = rect.X + (width - (float) HOLDER_SIZE) / 2;
-			float t = rect.Y + height - (float) HOLDER_SIZE + 1;
+			float l = rect.X + (width - HOLDER_SIZE) / 2;
+			float t = rect.Y + height - HOLDER_SIZE + 1;
 			
 			result[0] = new RectangleF(new PointF(l, t), size);
 			
-			l = rect.X + width - (float) HOLDER_SIZE + 1;
-			t = rect.Y + (height - (float) HOLDER_SIZE) / 2;
+			l = rect.X + width - HOLDER_SIZE + 1;
+			t = rect.Y + (height - HOLDER_SIZE) / 2;
 			
 			result[1] = new RectangleF(new PointF(l, t), size);
 			
-			l = rect.X + width - (float) HOLDER_SIZE + 1;
-			t = rect.Y + height - (float) HOLDER_SIZE + 1;
+			l = rect.X + width - HOLDER_SIZE + 1;
+			t = rect.Y + height - HOLDER_SIZE + 1;
 			
 			result[2] = new RectangleF(new PointF(l, t), size);
 			
@@ -605,7 +605,7 @@ namespace MaplePlugin
 
             // Clicks outside the handles are moved into the text box's own coordinates before they
             // are passed on.
-            PointF p = new PointF(e.X - (float)(_textBox.Left), e.Y - (float)(_textBox.Top));
+            PointF p = new PointF(e.X - _textBox.Left, e.Y - _textBox.Top);
 
             try
             {
@@ -613,7 +613,7 @@ namespace MaplePlugin
 
                 this.Invalidate();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -652,13 +652,13 @@ namespace MaplePlugin
             }
             else
             {
-                PointF p = new PointF(e.X - (float)(_textBox.Left), e.Y - (float)(_textBox.Top));
+                PointF p = new PointF(e.X - _textBox.Left, e.Y - _textBox.Top);
 
                 try
                 {
                     this._textBox.OnMouseMove(new MouseEventOptions(e.Button, e.Clicks, p.X, p.Y, e.Delta));
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -676,13 +676,13 @@ namespace MaplePlugin
             }
             else
             {
-                PointF p = new PointF(e.X - (float)(_textBox.Left), e.Y - (float)(_textBox.Top));
+                PointF p = new PointF(e.X - _textBox.Left, e.Y - _textBox.Top);
 
                 try
                 {
                     this._textBox.OnMouseUp(new MouseEventOptions(e.Button, e.Clicks, p.X, p.Y, e.Delta));
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -890,13 +890,13 @@ namespace MaplePlugin
 
 		public override bool OnMouseWheel(MouseEventOptions e, int wheelDelta)
 		{
-            PointF p = new PointF(e.X - (float)(_textBox.Left), e.Y - (float)(_textBox.Top));
+            PointF p = new PointF(e.X - _textBox.Left, e.Y - _textBox.Top);
 
 			try
 			{
                 this._textBox.OnMouseWheel(new MouseEventOptions(e.Button, e.Clicks, p.X, p.Y, e.Delta), wheelDelta);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				
 			}
@@ -1007,7 +1007,7 @@ namespace MaplePlugin
 
 				this._textBox.OnPaint(options);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				
 			}

@@ -502,7 +502,7 @@ namespace MaplePlugin.Functions
 
                 result = ParseOutput(outString, context);
             }
-            catch (Exception x)
+            catch (Exception)
             {
                 Directory.SetCurrentDirectory(currentDir);
                 throw;
