@@ -744,8 +744,8 @@ namespace MaplePlugin
 	        
 	        if (storage.Properties.Count > 0)
 	        {
-		        width = storage.Properties.GetInt32("width", 300);
-                height = storage.Properties.GetInt32("height", 200);
+		        width = storage.Properties.GetInt32("width", width);
+                height = storage.Properties.GetInt32("height", height);
 
 		        _showBorder = storage.Properties.GetBoolean("border", true);
 		        _textBox.ShowLineNumbers = storage.Properties.GetBoolean("linenumbers", false);
