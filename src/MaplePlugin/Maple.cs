@@ -334,7 +334,7 @@ namespace MaplePlugin
 					// Stderr is read on another thread while stdout is read here, so neither
 					// pipe can fill up and leave both sides waiting on each other.
 					var errorRead = proc.StandardError.ReadToEndAsync();
-		            string input = proc.StandardOutput.ReadToEnd();
+		            string output = proc.StandardOutput.ReadToEnd();
 					string error = errorRead.Result;
 
 		            if (error.Length > 0)
@@ -342,7 +342,7 @@ namespace MaplePlugin
 						Plugin.LogError(error);
 		            }
 		            
-		            Plugin.LogInfo("[<-] " + Environment.NewLine + input);				
+		            Plugin.LogInfo("[<-] " + Environment.NewLine + output);				
 				}
 				proc.WaitForExit();
 			}
@@ -393,11 +393,11 @@ namespace MaplePlugin
 				outString = Regex.Replace(outString, @"\\\s*\r\s*", "");
 
 				// Matrix translation
-				const string matrixRegex1 = @"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)";
+				const string matrixRegex1D = @"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)";
 				
 				// A one-dimensional array(1..n,[(1)=a,...]) is rewritten as "mat(a,...,n,1)". Only
 				// the upper bound is read, so indices are assumed to run from 1.
-				Match match = Regex.Match(outString, matrixRegex1);
+				Match match = Regex.Match(outString, matrixRegex1D);
 				
 				while (match.Success)
 				{
@@ -421,7 +421,7 @@ namespace MaplePlugin
 
 					outString = outString.Remove(match.Index, match.Length).Insert(match.Index, captureValue);
 
-					match = Regex.Match(outString, matrixRegex1);
+					match = Regex.Match(outString, matrixRegex1D);
 				}
 				
 				// Match matrix 2D
@@ -485,22 +485,22 @@ namespace MaplePlugin
 				outString = Regex.Replace(outString, @"\s+", "");
 
 				// Guard decimal symbols inside the quote "
-				Regex regex2 = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", GlobalProfile.DecimalSymbolStandard));
+				Regex guard = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", GlobalProfile.DecimalSymbolStandard));
 
 				// Inside backticks, a standard decimal point between word characters is changed to
 				// the session decimal symbol. The lookbehind leaves out text that starts with a
 				// digit.
-				if (regex2.IsMatch(outString))
+				if (guard.IsMatch(outString))
 				{				
-					outString = regex2.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
+					outString = guard.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
 				}
 
 				// Guard 'I' (complex number) that can appear after a decimal symbol and is rare. It can reside inside the quote "
-				regex2 = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
+				guard = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
 
-				if (regex2.IsMatch(outString))
+				if (guard.IsMatch(outString))
 				{
-					outString = regex2.Replace(outString, "i");
+					outString = guard.Replace(outString, "i");
 				}
 
 				// Remove quote " in outString so smath can convert it into the correct Smath value

@@ -344,12 +344,12 @@ namespace MaplePlugin.Functions
                 outString = new Regex(@"\\\s*\r\s*").Replace(outString, "");                
 
                 // Parse one-dimensional array output
-                var arr2Match = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
+                var array1DMatch = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
                 // Each "array(1..n, [(1)=a,(2)=b,...])" becomes "mat(a,b,...,n,1)". The text is
                 // searched again after each rewrite because the replacement moves later positions.
-                while (arr2Match.Success)
+                while (array1DMatch.Success)
                 {
-                    var arrStr = outString.Substring(arr2Match.Index, arr2Match.Length);
+                    var arrStr = outString.Substring(array1DMatch.Index, array1DMatch.Length);
                     var range1 = new Regex(@"(?<=\(\s*\d+\s*\.\.\s*)\d+").Match(arrStr).Value;
                     var matStr = "mat(";
                     for (int i = 1; i <= int.Parse(range1); i++)
@@ -358,16 +358,16 @@ namespace MaplePlugin.Functions
                         matStr += ",";
                     }
                     arrStr = string.Format("{0}{1},1)", matStr, range1);
-                    outString = outString.Remove(arr2Match.Index, arr2Match.Length).Insert(arr2Match.Index, arrStr);
+                    outString = outString.Remove(array1DMatch.Index, array1DMatch.Length).Insert(array1DMatch.Index, arrStr);
 
-                    arr2Match = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
+                    array1DMatch = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
                 }
 
                 // Parse two-dimensional array output
-                var arr3Match = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
-                while (arr3Match.Success)
+                var array2DMatch = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
+                while (array2DMatch.Success)
                 {
-                    var arrStr = outString.Substring(arr3Match.Index, arr3Match.Length);
+                    var arrStr = outString.Substring(array2DMatch.Index, array2DMatch.Length);
                     // The first upper bound gives rows and the second gives columns; for
                     // array(1..2,1..3,[...]) the result is mat(six entries,2,3) in row order.
                     var range1 = new Regex(@"(?<=\(\s*\d+\s*\.\.\s*)\d+").Match(arrStr).Value;
@@ -382,9 +382,9 @@ namespace MaplePlugin.Functions
                         }
                     }
                     arrStr = string.Format("{0}{1},{2})", matStr, range1, range2);
-                    outString = outString.Remove(arr3Match.Index, arr3Match.Length).Insert(arr3Match.Index, arrStr);
+                    outString = outString.Remove(array2DMatch.Index, array2DMatch.Length).Insert(array2DMatch.Index, arrStr);
 
-                    arr3Match = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
+                    array2DMatch = new Regex(@"array\(\s*\d+\s*\.\.\s*\d+\s*,\s*\d+\s*\.\.\s*\d+\s*,\s*\[.*\]\s*\)").Match(outString);
                 }
 
                 // Parse Greek symbols
@@ -400,19 +400,19 @@ namespace MaplePlugin.Functions
                 outString = new Regex(@"\s+").Replace(outString, "");
 
                 // Decimal symbols inside quoted names
-                var unusedDots = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", GlobalProfile.DecimalSymbolStandard));
+                var quotedNameDots = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", GlobalProfile.DecimalSymbolStandard));
                 // Restores the session decimal mark inside backtick-quoted names, undoing the
                 // change made when the name was sent.
-                if (unusedDots.IsMatch(outString))
+                if (quotedNameDots.IsMatch(outString))
                 {
-                    outString = unusedDots.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
+                    outString = quotedNameDots.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
                 }
                 
                 // Imaginary unit
-                var unusedItD = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
-                if (unusedItD.IsMatch(outString))
+                var imaginaryUnits = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
+                if (imaginaryUnits.IsMatch(outString))
                 {
-                    outString = unusedItD.Replace(outString, "i");
+                    outString = imaginaryUnits.Replace(outString, "i");
                 }
 
                 // Backticks go only after the two steps above, which use them to find quoted
